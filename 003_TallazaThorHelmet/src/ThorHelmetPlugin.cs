@@ -7,6 +7,7 @@ using Jotunn.Managers;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Tallaza.ThorShield;
 using UnityEngine;
 
 namespace Tallaza.ThorHelmet
@@ -243,7 +244,7 @@ namespace Tallaza.ThorHelmet
         }
         private static Mesh LoadMesh(string path,bool doubleSided)
         {
-            var source=HelmetMeshData.Read(File.ReadAllBytes(path));
+            var source=ShieldMeshData.Read(File.ReadAllBytes(path));
             // Back faces are added before Count is read, so the arrays are sized for the
             // duplicated vertices.
             if(doubleSided)source=source.WithBackFaces();
