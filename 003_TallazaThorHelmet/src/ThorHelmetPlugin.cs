@@ -77,6 +77,7 @@ namespace Tallaza.ThorHelmet
             showHair=Config.Bind("Visual","ShowHair",true,"Mantém o penteado original, visível onde fica para fora do casco. False oculta o cabelo inteiro. Reinicie após alterar.");
             showBeard=Config.Bind("Visual","ShowBeard",true,"Mantém a barba original do personagem. False oculta a barba. Reinicie após alterar.");
             HelmetEyes.Configure(this);
+            HelmetSynergy.Start(this);
             var names=new Dictionary<string,string>{
                 ["tallaza_thorhelmet_name"]="Capacete de Thor",
                 ["tallaza_thorhelmet_description"]="Um capacete alado com olhos ciano.\n\nSenhor do Trovão (3 peças): +6 de armadura total com capacete, peitoral e saia com botas equipados e com durabilidade.\n\nCriado por Tallaza."};
@@ -301,7 +302,7 @@ namespace Tallaza.ThorHelmet
             }
             return result;
         }
-        private void OnDestroy(){PrefabManager.OnVanillaPrefabsAvailable-=Register;}
+        private void OnDestroy(){HelmetSynergy.Stop();PrefabManager.OnVanillaPrefabsAvailable-=Register;}
         [Serializable]public sealed class FitMetadata{public Vector3 center;public Vector3 size;}
     }
 

@@ -15,6 +15,7 @@ public sealed class ThorShieldPlugin : BaseUnityPlugin {
  ConfigEntry<float> diameter,block,perLevel,parry,clearance,upperTilt; ConfigEntry<Vector3> offset,rotation; ConfigEntry<bool> lowPoly,pixelTexture; ConfigEntry<int> pixelResolution;
  void Awake() {
   ShieldRunes.Configure(this);
+  ShieldSynergy.Start(this);
   lowPoly=Config.Bind("Style","LowPoly",true,"Use the lower-polygon, flat-shaded shield. False restores the original mesh. Restart after changes.");
   pixelTexture=Config.Bind("Style","PixelTexture",true,"Use a pixelated version of the original gold/blue texture. False restores the original texture filtering. Restart after changes.");
   pixelResolution=Config.Bind("Style","PixelResolution",128,new ConfigDescription("Pixelated texture size. Lower values make larger visible pixels.",new AcceptableValueRange<int>(32,512)));
@@ -125,6 +126,6 @@ public sealed class ThorShieldPlugin : BaseUnityPlugin {
  /// <summary>
  /// This unsubscribes so the event no longer calls into a destroyed plugin.
  /// </summary>
- void OnDestroy()=>PrefabManager.OnVanillaPrefabsAvailable-=Register;
+ void OnDestroy(){ShieldSynergy.Stop();PrefabManager.OnVanillaPrefabsAvailable-=Register;}
 }
 }
