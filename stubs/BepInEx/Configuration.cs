@@ -115,9 +115,8 @@ namespace BepInEx.Configuration
         T value;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description) : base(definition, description)
         {
-            this.file = file; DefaultValue = defaultValue; value = Clamp(defaultValue);
+            this.file = file; value = Clamp(defaultValue);
         }
-        public T DefaultValue { get; }
         public T Value { get => value; set { this.value = Clamp(value); file.Changed(this); } }
         T Clamp(T v) => Description?.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(v) : v;
         /// <summary>

@@ -124,7 +124,6 @@ namespace UnityEngine
         public void SetColor(string property, Color color) => values[property] = color;
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : default;
         public void SetFloat(string property, float value) => values[property] = value;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) && v is float f ? f : 0;
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
     }
