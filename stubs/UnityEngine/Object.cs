@@ -214,9 +214,13 @@ namespace UnityEngine
         }
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
-            Vector3 p = position; Quaternion r = rotation;
-            Link(newParent);
-            if (worldPositionStays) { position = p; rotation = r; }
+            if (worldPositionStays)
+            {
+                Vector3 p = position; Quaternion r = rotation;
+                Link(newParent);
+                position = p; rotation = r;
+            }
+            else Link(newParent);
             PlayerLoop.Awaken(gameObject);
         }
         N.Matrix4x4 World => N.Matrix4x4.CreateScale(localScale.Num) * N.Matrix4x4.CreateFromQuaternion(localRotation.Num) * N.Matrix4x4.CreateTranslation(localPosition.Num) * (parent?.World ?? N.Matrix4x4.Identity);
