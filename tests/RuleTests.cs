@@ -18,14 +18,14 @@ public class RuleTests
     /// A valid TSK1 file: three vertices on bone 0 with full weight and normal (0,0,1), one
     /// triangle, and one bindpose whose row 0, column 3 is 7.
     /// </summary>
-    static byte[] Skin()
+    static byte[] Skin(int count = 3)
     {
         var stream = new MemoryStream();
         var w = new BinaryWriter(stream);
-        w.Write("TSK1"u8.ToArray()); w.Write(3); w.Write(3); w.Write(1);
-        for (int i = 0; i < 3; i++)
+        w.Write("TSK1"u8.ToArray()); w.Write(count); w.Write(3); w.Write(1);
+        for (int i = 0; i < count; i++)
         {
-            foreach (var f in new[] { i, 1, 0, 0, 0, 1, .5f, i * .5f }) w.Write(f);
+            foreach (var f in new[] { i % 3, 1, 0, 0, 0, 1, .5f, i % 3 * .5f }) w.Write(f);
             for (int j = 0; j < 4; j++) w.Write(0);
             w.Write(1f); w.Write(0f); w.Write(0f); w.Write(0f);
         }
@@ -110,6 +110,17 @@ public class RuleTests
         Assert.Equal(mesh.normals[..3].Select(n => -n), mesh.normals[3..]);
         Assert.Equal(mesh.boneWeights[..3], mesh.boneWeights[3..]);
         Assert.Equal(7f, mesh.bindposes[0][0, 3]);
+    }
+
+    [Theory]
+    [InlineData(typeof(ThorLegwearPlugin))]
+    [InlineData(typeof(ThorCapePlugin))]
+    public void LoadMeshKeepsBothCopiesOfAMeshPastSixteenBitIndices(Type plugin)
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, Skin(40000));
+        var mesh = (Mesh)plugin.GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]);
+        Assert.Equal(80000, mesh.vertexCount);
     }
 
     [Theory]

@@ -168,7 +168,7 @@ namespace Tallaza.ThorArmor
             for (int i = 0; i < d.Indices.Length; i += 3) { int b = d.Indices.Length + i; triangles[b] = d.Indices[i] + n; triangles[b + 1] = d.Indices[i + 2] + n; triangles[b + 2] = d.Indices[i + 1] + n; }
             // Bindpose b, row r, column c comes from float b*16 + r*4 + c.
             var bindposes = new Matrix4x4[d.BoneCount]; for (int b = 0; b < bindposes.Length; b++) for (int row = 0; row < 4; row++) for (int col = 0; col < 4; col++) bindposes[b][row, col] = d.Bindposes[b * 16 + row * 4 + col];
-            var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(path), vertices = vertices, normals = normals, uv = uv, colors32 = colors, boneWeights = weights, bindposes = bindposes, triangles = triangles }; mesh.RecalculateBounds(); mesh.RecalculateTangents(); mesh.UploadMeshData(false); return mesh;
+            var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(path), indexFormat = vertices.Length > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16, vertices = vertices, normals = normals, uv = uv, colors32 = colors, boneWeights = weights, bindposes = bindposes, triangles = triangles }; mesh.RecalculateBounds(); mesh.RecalculateTangents(); mesh.UploadMeshData(false); return mesh;
         }
         /// <summary>
         /// The Harmony patch and the event handler are both removed when the plugin is destroyed.

@@ -148,7 +148,7 @@ namespace Tallaza.ThorLegwear
             // Sixteen floats per bone, read row by row: element [r,c] comes from offset i*16 + r*4
             // + c.
             var bindposes = new Matrix4x4[data.BoneCount]; for (var i = 0; i < bindposes.Length; i++) for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) bindposes[i][r,c] = data.Bindposes[i*16+r*4+c];
-            var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(path), vertices = vertices, normals = normals, uv = uvs, colors32 = colors, boneWeights = weights, bindposes = bindposes, triangles = triangles };
+            var mesh = new Mesh { name = Path.GetFileNameWithoutExtension(path), indexFormat = vertices.Length > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16, vertices = vertices, normals = normals, uv = uvs, colors32 = colors, boneWeights = weights, bindposes = bindposes, triangles = triangles };
             // Passing false keeps the mesh data readable after upload.
             mesh.RecalculateBounds(); mesh.RecalculateTangents(); mesh.UploadMeshData(false); return mesh;
         }

@@ -263,7 +263,7 @@ namespace Tallaza.ThorHelmet
                 uv[i]=new Vector2(source.Vertices[o+6],source.Vertices[o+7]);
                 colors[i]=new Color32(255,255,255,255);
             }
-            var mesh=new Mesh{name=Path.GetFileNameWithoutExtension(path)};
+            var mesh=new Mesh{name=Path.GetFileNameWithoutExtension(path),indexFormat=vertices.Length>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16};
             mesh.vertices=vertices;mesh.normals=normals;mesh.uv=uv;mesh.colors32=colors;mesh.triangles=source.Indices;
             // Tangents are rebuilt before the upload. UploadMeshData(true) drops the CPU copy, so
             // the mesh can no longer be read or edited from script.

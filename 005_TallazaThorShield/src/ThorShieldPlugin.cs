@@ -40,7 +40,7 @@ public sealed class ThorShieldPlugin : BaseUnityPlugin {
    var root=Path.GetDirectoryName(Info.Location);
    var modelPath=Path.Combine(root,lowPoly.Value?"ThorShield_LowPoly.meshbin":"ThorShield.meshbin");
    ShieldRunes.Prepare(modelPath);var data=ShieldMeshData.Read(File.ReadAllBytes(modelPath)).WithBackFaces();
-   shieldMesh=new Mesh{name="Tallaza_ThorShield"};
+   shieldMesh=new Mesh{name="Tallaza_ThorShield",indexFormat=data.Count>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16};
    var vertices=new Vector3[data.Count];var normals=new Vector3[data.Count];var uvs=new Vector2[data.Count];var colors=new Color32[data.Count];
    // Each vertex is 8 floats: position xyz, normal xyz, then uv, so vertex i starts at i*8.
    for(int i=0;i<data.Count;i++){int o=i*8;vertices[i]=new Vector3(data.Vertices[o],data.Vertices[o+1],data.Vertices[o+2]);normals[i]=new Vector3(data.Vertices[o+3],data.Vertices[o+4],data.Vertices[o+5]);uvs[i]=new Vector2(data.Vertices[o+6],data.Vertices[o+7]);colors[i]=new Color32(255,255,255,255);}

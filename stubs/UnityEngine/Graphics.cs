@@ -22,7 +22,12 @@ namespace UnityEngine
         /// </summary>
         public Mesh copiedFrom { get; private set; }
         T[] Read<T>(T[] data) => isReadable ? (T[])data.Clone() : new T[0];
-        public Vector3[] vertices { get => Read(positions); set => positions = (Vector3[])value.Clone(); }
+        /// <summary>
+        /// With 16-bit indices a mesh holds at most 65535 vertices; a longer vertex array is
+        /// refused with an error and the mesh keeps its old vertices.
+        /// </summary>
+        public Rendering.IndexFormat indexFormat { get; set; }
+        public Vector3[] vertices { get => Read(positions); set { if (indexFormat == Rendering.IndexFormat.UInt16 && value.Length > 65535) Debug.LogError("Mesh " + name + ": " + value.Length + " vertices need 32-bit indices."); else positions = (Vector3[])value.Clone(); } }
         public Vector3[] normals { get => Read(normalArray); set => normalArray = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => Read(uvArray); set => uvArray = (Vector2[])value.Clone(); }
         public Color32[] colors32 { get => Read(colorArray); set => colorArray = (Color32[])value.Clone(); }
@@ -253,4 +258,5 @@ namespace UnityEngine.Rendering
     public enum CullMode { Off = 0, Front = 1, Back = 2 }
     public enum RenderQueue { Geometry = 2000 }
     public enum BlendMode { Zero = 0, One = 1 }
+    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }

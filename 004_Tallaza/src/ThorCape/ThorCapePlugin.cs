@@ -80,7 +80,7 @@ var triangles=new int[s.Indices.Length*2];Array.Copy(s.Indices,triangles,s.Indic
 for(int i=0;i<s.Indices.Length;i+=3){int j=s.Indices.Length+i;triangles[j]=s.Indices[i]+n;triangles[j+1]=s.Indices[i+2]+n;triangles[j+2]=s.Indices[i+1]+n;}
 // Bindposes are read row by row: element b*16+r*4+c is row r, column c of bone b.
 var poses=new Matrix4x4[s.BoneCount];for(int b=0;b<poses.Length;b++)for(int r=0;r<4;r++)for(int c=0;c<4;c++)poses[b][r,c]=s.Bindposes[b*16+r*4+c];
-var mesh=new Mesh{name=Path.GetFileNameWithoutExtension(path)};mesh.vertices=vertices;mesh.normals=normals;mesh.uv=uvs;mesh.colors32=colors;mesh.boneWeights=weights;mesh.bindposes=poses;mesh.triangles=triangles;
+var mesh=new Mesh{name=Path.GetFileNameWithoutExtension(path),indexFormat=vertices.Length>65535?UnityEngine.Rendering.IndexFormat.UInt32:UnityEngine.Rendering.IndexFormat.UInt16};mesh.vertices=vertices;mesh.normals=normals;mesh.uv=uvs;mesh.colors32=colors;mesh.boneWeights=weights;mesh.bindposes=poses;mesh.triangles=triangles;
 // UploadMeshData(false) keeps the vertex data readable, which CapeMotion needs in order to copy
 // and rewrite it.
 mesh.RecalculateBounds();mesh.RecalculateTangents();mesh.UploadMeshData(false);return mesh;}}
