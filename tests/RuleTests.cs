@@ -96,15 +96,23 @@ public class RuleTests
         Assert.Throws<InvalidDataException>(() => ShieldMeshData.Read(With(ShieldMesh(), 16 + 96, 3)));
     }
 
+    /// <summary>
+    /// Writes the skin file to a temporary path and loads it with the plugin's private LoadMesh.
+    /// </summary>
+    static Mesh LoadMesh(Type plugin, byte[] skin)
+    {
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, skin);
+        return (Mesh)plugin.GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]);
+    }
+
     [Theory]
     [InlineData(typeof(ThorArmorPlugin))]
     [InlineData(typeof(ThorLegwearPlugin))]
     [InlineData(typeof(ThorCapePlugin))]
     public void LoadMeshAddsAReversedBackFaceOnFlippedCopies(Type plugin)
     {
-        var path = Path.GetTempFileName();
-        File.WriteAllBytes(path, Skin());
-        var mesh = (Mesh)plugin.GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]);
+        var mesh = LoadMesh(plugin, Skin());
         Assert.Equal(new[] { 0, 1, 2, 3, 5, 4 }, mesh.triangles);
         Assert.Equal(mesh.vertices[..3], mesh.vertices[3..]);
         Assert.Equal(mesh.normals[..3].Select(n => -n), mesh.normals[3..]);
@@ -117,10 +125,7 @@ public class RuleTests
     [InlineData(typeof(ThorCapePlugin))]
     public void LoadMeshKeepsBothCopiesOfAMeshPastSixteenBitIndices(Type plugin)
     {
-        var path = Path.GetTempFileName();
-        File.WriteAllBytes(path, Skin(40000));
-        var mesh = (Mesh)plugin.GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]);
-        Assert.Equal(80000, mesh.vertexCount);
+        Assert.Equal(80000, LoadMesh(plugin, Skin(40000)).vertexCount);
     }
 
     [Theory]
