@@ -100,9 +100,9 @@ namespace Tallaza.ThorArmor
             if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
             if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", .35f);
             if (material.HasProperty("_Glossiness")) material.SetFloat("_Glossiness", .24f);
-            // A cull value of 2 hides back faces. This works because LoadMesh already builds
-            // explicit back-facing triangles.
-            if (material.HasProperty("_Cull")) material.SetFloat("_Cull", 2f);
+            // Back culling hides back faces. This works because LoadMesh already builds explicit
+            // back-facing triangles.
+            if (material.HasProperty("_Cull")) material.SetFloat("_Cull", (float)UnityEngine.Rendering.CullMode.Back);
             if (material.HasProperty("_TwoSidedNormals")) material.SetFloat("_TwoSidedNormals", 0f);
             if (material.HasProperty("_MetalGloss")) material.SetFloat("_MetalGloss", .24f);
             if (material.HasProperty("_UseGlossmap")) material.SetFloat("_UseGlossmap", 0f);
@@ -113,8 +113,8 @@ namespace Tallaza.ThorArmor
             // No normal or metallic maps are supplied, so the keywords that would sample them are
             // turned off.
             foreach (var disabled in new[] { "_NORMALMAP", "_METALLICGLOSSMAP", "_ALPHATEST_ON", "_ALPHABLEND_ON", "_ALPHAPREMULTIPLY_ON" }) material.DisableKeyword(disabled);
-            // Queue 2000 is the opaque geometry queue, which matches the Opaque render type.
-            material.SetOverrideTag("RenderType", "Opaque"); material.renderQueue = 2000;
+            // The geometry queue is the opaque queue, which matches the Opaque render type.
+            material.SetOverrideTag("RenderType", "Opaque"); material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Geometry;
             if (material.HasProperty("_Mode")) material.SetFloat("_Mode", 0f);
             if (material.HasProperty("_ZWrite")) material.SetFloat("_ZWrite", 1f);
             return material;

@@ -154,12 +154,12 @@ namespace Tallaza.ThorHelmet
                 metal.DisableKeyword("_NORMALMAP");metal.DisableKeyword("_METALLICGLOSSMAP");
                 metal.DisableKeyword("_ALPHATEST_ON");metal.DisableKeyword("_ALPHABLEND_ON");metal.DisableKeyword("_ALPHAPREMULTIPLY_ON");
                 // Forced to the opaque queue. The eye glow uses 3001, so it draws after the metal.
-                metal.SetOverrideTag("RenderType","Opaque");metal.renderQueue=2000;
+                metal.SetOverrideTag("RenderType","Opaque");metal.renderQueue=(int)UnityEngine.Rendering.RenderQueue.Geometry;
                 if(metal.HasProperty("_Cutoff"))metal.SetFloat("_Cutoff",0);
                 if(metal.HasProperty("_Mode"))metal.SetFloat("_Mode",0);
                 if(metal.HasProperty("_ZWrite"))metal.SetFloat("_ZWrite",1);
-                if(metal.HasProperty("_SrcBlend"))metal.SetFloat("_SrcBlend",1);
-                if(metal.HasProperty("_DstBlend"))metal.SetFloat("_DstBlend",0);
+                if(metal.HasProperty("_SrcBlend"))metal.SetFloat("_SrcBlend",(float)UnityEngine.Rendering.BlendMode.One);
+                if(metal.HasProperty("_DstBlend"))metal.SetFloat("_DstBlend",(float)UnityEngine.Rendering.BlendMode.Zero);
 
                 // The LOD groups go first so none keeps listing renderers that are about to be
                 // removed. The renderer array covers every renderer under attach, not only the

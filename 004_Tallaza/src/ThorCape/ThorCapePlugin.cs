@@ -1,5 +1,5 @@
 using System;using System.Collections.Generic;using System.IO;using System.Linq;using BepInEx;using Jotunn.Configs;using Jotunn.Entities;using Jotunn.Managers;using UnityEngine;
-namespace Tallaza.ThorCape{[BepInPlugin("com.tallaza.thorcape","Capa de Thor","0.1.6")][BepInDependency("com.jotunn.jotunn",BepInDependency.DependencyFlags.HardDependency)]
+namespace Tallaza.ThorCape{[BepInPlugin("com.tallaza.thorcape","Capa de Thor","0.1.6")][BepInDependency(Jotunn.Main.ModGuid,BepInDependency.DependencyFlags.HardDependency)]
 public sealed class ThorCapePlugin:BaseUnityPlugin{const string ItemId="TallazaThorCape";
 void Awake(){var loc=LocalizationManager.Instance.GetLocalization();string lang="English";
 loc.AddTranslation(ref lang,new Dictionary<string,string>{["tallaza_thorcape_name"]="Thor's Cape",["tallaza_thorcape_description"]="Midnight-blue cloth with aged gold and a fur collar. Created by Tallaza."});
@@ -42,13 +42,13 @@ void OnDestroy(){PrefabManager.OnVanillaPrefabsAvailable-=Register;}
 /// </summary>
 static Material MakeMaterial(Material source,Texture2D texture,string name){var result=new Material(source.shader){name=name};result.mainTexture=texture;result.mainTextureScale=Vector2.one;result.mainTextureOffset=Vector2.zero;
 if(result.HasProperty("_MainTex"))result.SetTexture("_MainTex",texture);if(result.HasProperty("_Color"))result.SetColor("_Color",Color.white);
-// A _Cull value of 2 is back-face culling; the mesh supplies its own back faces.
-if(result.HasProperty("_Metallic"))result.SetFloat("_Metallic",.04F);if(result.HasProperty("_Glossiness"))result.SetFloat("_Glossiness",.1F);if(result.HasProperty("_Cull"))result.SetFloat("_Cull",2F);
+// _Cull is set to back-face culling; the mesh supplies its own back faces.
+if(result.HasProperty("_Metallic"))result.SetFloat("_Metallic",.04F);if(result.HasProperty("_Glossiness"))result.SetFloat("_Glossiness",.1F);if(result.HasProperty("_Cull"))result.SetFloat("_Cull",(float)UnityEngine.Rendering.CullMode.Back);
 if(result.HasProperty("_TwoSidedNormals"))result.SetFloat("_TwoSidedNormals",0F);if(result.HasProperty("_MetalGloss"))result.SetFloat("_MetalGloss",.1F);if(result.HasProperty("_UseGlossmap"))result.SetFloat("_UseGlossmap",0F);
 if(result.HasProperty("_BumpScale"))result.SetFloat("_BumpScale",0F);if(result.HasProperty("_UseStyles"))result.SetFloat("_UseStyles",0F);if(result.HasProperty("_Style"))result.SetFloat("_Style",0F);
 if(result.HasProperty("_UseStyleTex"))result.SetFloat("_UseStyleTex",0F);foreach(var k in new[]{"_NORMALMAP","_METALLICGLOSSMAP","_ALPHATEST_ON","_ALPHABLEND_ON","_ALPHAPREMULTIPLY_ON"})result.DisableKeyword(k);
-// Forced opaque in the geometry queue (2000) with depth writes.
-result.SetOverrideTag("RenderType","Opaque");result.renderQueue=2000;if(result.HasProperty("_Mode"))result.SetFloat("_Mode",0F);if(result.HasProperty("_ZWrite"))result.SetFloat("_ZWrite",1F);return result;}
+// Forced opaque in the geometry queue with depth writes.
+result.SetOverrideTag("RenderType","Opaque");result.renderQueue=(int)UnityEngine.Rendering.RenderQueue.Geometry;if(result.HasProperty("_Mode"))result.SetFloat("_Mode",0F);if(result.HasProperty("_ZWrite"))result.SetFloat("_ZWrite",1F);return result;}
 static void AddPart(Transform root,string name,Mesh mesh,Material material,Transform[] bones,Transform rootBone){
 // The bone count must equal the mesh's bindpose count.
 if(bones==null||bones.Length!=mesh.bindposes.Length||bones.Any(b=>!b)||!rootBone)throw new InvalidOperationException("Ossos incompatíveis: "+name);
