@@ -230,12 +230,12 @@ namespace Tallaza.ThorArmor
 
     internal static class ThunderSet
     {
-        private static readonly HarmonyLib.Harmony Patch = new HarmonyLib.Harmony("com.tallaza.thorarmor.thunderset");
+        private static readonly HarmonyLib.Harmony Harmony = new HarmonyLib.Harmony("com.tallaza.thorarmor.thunderset");
         /// <summary>
         /// This adds a postfix to Player.GetBodyArmor, so the bonus is added on top of the game's
         /// own total.
         /// </summary>
-        internal static void Start() { Patch.Patch(HarmonyLib.AccessTools.Method(typeof(Player), "GetBodyArmor"), postfix: new HarmonyLib.HarmonyMethod(typeof(ThunderSet), nameof(AddArmor))); }
+        internal static void Start() { Harmony.Patch(HarmonyLib.AccessTools.Method(typeof(Player), "GetBodyArmor"), postfix: new HarmonyLib.HarmonyMethod(typeof(ThunderSet), nameof(AddArmor))); }
         private static void AddArmor(Player __instance, ref float __result)
         {
             if (!__instance || __instance.IsDead()) return;
@@ -254,6 +254,6 @@ namespace Tallaza.ThorArmor
         /// <summary>
         /// Only patches made under this Harmony ID are removed.
         /// </summary>
-        internal static void Stop() { Patch.UnpatchSelf(); }
+        internal static void Stop() { Harmony.UnpatchSelf(); }
     }
 }

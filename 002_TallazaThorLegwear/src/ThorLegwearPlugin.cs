@@ -25,8 +25,8 @@ namespace Tallaza.ThorLegwear
             Log = Logger; var texts = new Dictionary<string, string> { { "tallaza_thorlegwear_name", "Saia e Botas de Thor" }, { "tallaza_thorlegwear_description", "Saia e botas de ferro escuro com detalhes dourados.\n\nSenhor do Trovão (3 peças): +6 de armadura total com capacete, peitoral e saia com botas equipados e com durabilidade.\n\nCriado por Tallaza." } };
             // Both languages get the same Portuguese texts. AddTranslation takes the language name
             // by ref.
-            var sv = LocalizationManager.Instance.GetLocalization(); var en = "English"; sv.AddTranslation(ref en, texts);
-            var pt = LocalizationManager.Instance.GetLocalization(); en = "Portuguese"; pt.AddTranslation(ref en, texts);
+            var en = LocalizationManager.Instance.GetLocalization(); var language = "English"; en.AddTranslation(ref language, texts);
+            var pt = LocalizationManager.Instance.GetLocalization(); language = "Portuguese"; pt.AddTranslation(ref language, texts);
             try
             {
                 var directory = Path.GetDirectoryName(Info.Location);

@@ -360,8 +360,8 @@ namespace Tallaza.ThorHelmet
                     &&shieldInfo.Instance
                     &&shieldInfo.Instance.Config.TryGetEntry("Effects","RuneIntensity",out ConfigEntry<float> shieldIntensity))
                     matchedIntensity=shieldIntensity.Value;
-                Type shieldPlugin=RuneMemberReader.FindType("MyValheimMod.MjolnirPlugin");
-                object active=shieldPlugin==null?null:RuneMemberReader.Read(shieldPlugin,"Active");
+                Type mjolnirPlugin=RuneMemberReader.FindType("MyValheimMod.MjolnirPlugin");
+                object active=mjolnirPlugin==null?null:RuneMemberReader.Read(mjolnirPlugin,"Active");
                 if(active==null)return;
                 if(RuneMemberReader.Read(active,"Config") is ConfigFile config
                     &&config.TryGetEntry("Effects","RuneIntensity",out ConfigEntry<float> value))
@@ -375,7 +375,7 @@ namespace Tallaza.ThorHelmet
                 if(fraction!=null)charge=Convert.ToSingle(fraction);
                 powerActive=Flag(active,"Flight")||Flag(RuneMemberReader.Read(active,"Wings"),"Active")||Flag(RuneMemberReader.Read(active,"Strike"),"Casting");
                 ItemDrop.ItemData weapon=owner.GetCurrentWeapon();
-                var isMjolnir=shieldPlugin.GetMethod("IsMjolnir",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static);
+                var isMjolnir=mjolnirPlugin.GetMethod("IsMjolnir",System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Static);
                 // Quality follows the held weapon only when it passes IsMjolnir.
                 if(weapon!=null&&isMjolnir!=null&&(bool)isMjolnir.Invoke(null,new object[]{weapon}))quality=weapon.m_quality;
             }

@@ -19,7 +19,7 @@ public sealed class ShieldRunes : MonoBehaviour
     private Material glow;
     private MeshRenderer overlay;
     private Player owner;
-    private float nextCharge, charge;
+    private float nextRead, charge;
     private float matchedIntensity = 5f;
     private int quality = 1;
     private bool powerActive;
@@ -162,7 +162,7 @@ public sealed class ShieldRunes : MonoBehaviour
     {
         if(!glow)return;
         // Reflection runs at most every 0.1 s, while the pulse updates every frame.
-        if(Time.time>=nextCharge){ReadHammerRunes();nextCharge=Time.time+.1f;}
+        if(Time.time>=nextRead){ReadHammerRunes();nextRead=Time.time+.1f;}
         float v=ShieldRunePulseRules.Gain(Time.time,matchedIntensity,charge,quality,powerActive);
         glow.SetColor("_Color",new Color(v,v,v,1));
     }

@@ -72,15 +72,15 @@ public sealed class ThorShieldPlugin : BaseUnityPlugin {
    var item=new CustomItem(ItemId,"ShieldBlackmetal",config);var clone=item.ItemPrefab;if(!clone)throw new Exception("Native ShieldBlackmetal clone unavailable");
    var attach=clone.transform.Find("attach");if(!attach)throw new Exception("Native shield attachment missing");
    var renderers=attach.GetComponentsInChildren<Renderer>(true);if(renderers.Length==0)throw new Exception("Native attachment has no reference renderer");
-   var masks=new List<Renderer>();foreach(var r in renderers)if(r is MeshRenderer||r is SkinnedMeshRenderer)masks.Add(r);if(masks.Count==0)throw new Exception("Native shield has no mesh renderer");
-   Bounds bounds=LocalBounds(attach,masks.ToArray());
+   var meshRenderers=new List<Renderer>();foreach(var r in renderers)if(r is MeshRenderer||r is SkinnedMeshRenderer)meshRenderers.Add(r);if(meshRenderers.Count==0)throw new Exception("Native shield has no mesh renderer");
+   Bounds bounds=LocalBounds(attach,meshRenderers.ToArray());
    // The thinnest bounds axis is taken as the face normal. For size (0.6, 0.05, 0.6) that is y, so
    // "up" switches to right, because LookRotation needs an up vector that is not parallel to
    // forward. The normal is flipped when the center lies more than 0.01 behind the origin, so
    // clearance pushes outward.
    int axis=bounds.size.x<bounds.size.y?(bounds.size.x<bounds.size.z?0:2):(bounds.size.y<bounds.size.z?1:2);Vector3 normal=Axis(axis),up=(axis==1?Vector3.right:Vector3.up);if(Vector3.Dot(bounds.center,normal)<-0.01f)normal=-normal;
    // The native shader is reused; the first material that has one wins.
-   Shader shader=null;foreach(var r in masks){foreach(var m in r.sharedMaterials)if(m&&m.shader){shader=m.shader;break;}if(shader)break;}if(!shader)throw new Exception("Native ShieldBlackmetal has no supported material shader");
+   Shader shader=null;foreach(var r in meshRenderers){foreach(var m in r.sharedMaterials)if(m&&m.shader){shader=m.shader;break;}if(shader)break;}if(!shader)throw new Exception("Native ShieldBlackmetal has no supported material shader");
    var material=new Material(shader){name="Tallaza_ThorShield_GoldBlue"};material.mainTexture=shieldTexture;material.mainTextureScale=Vector2.one;material.mainTextureOffset=Vector2.zero;
    if(material.HasProperty("_MainTex"))material.SetTexture("_MainTex",shieldTexture);if(material.HasProperty("_Color"))material.SetColor("_Color",Color.white);if(material.HasProperty("_Metallic"))material.SetFloat("_Metallic",.55f);
    if(material.HasProperty("_Glossiness"))material.SetFloat("_Glossiness",.35f);if(material.HasProperty("_Style"))material.SetFloat("_Style",0);if(material.HasProperty("_UseStyleTex"))material.SetFloat("_UseStyleTex",0);
