@@ -183,10 +183,9 @@ public static class ShieldRunePulseRules
         // Pulse ranges 0..1 with a period of 2π/4.5 ≈ 1.4 s. Squaring it on the next line sharpens
         // the peaks.
         float pulse = (float)(0.5 + 0.5 * Math.Sin(time * 4.5));
-        float value=(.12f+2.88f*pulse*pulse)*Math.Max(.5f,Math.Min(5f,intensity))*
+        return (.12f+2.88f*pulse*pulse)*Math.Max(.5f,Math.Min(5f,intensity))*
             (1+Math.Max(0f,Math.Min(1f,charge))*.2f)*
             (1+.12f*(Math.Max(1,Math.Min(4,quality))-1))*(active?1.2f:1f);
-        return value;
     }
 }
 internal static class RuneMemberReader

@@ -101,12 +101,12 @@ namespace Tallaza.ThorShield
         private static void Hud(ref string __1)
         {
             if (!Active() || Bonus <= 0f) return;
-            __1 += " | ESCUDO +" + Bonus.ToString("0.#") + "% REGEN";
+            __1 += " | ESCUDO +" + BonusText + "% REGEN";
         }
 
         private static void Help(ref string __result)
         {
-            __result += "\n\n<b>ESCUDO DE THOR</b>\nEquipado na mao: +" + Bonus.ToString("0.#") + "% de regeneracao de sobrecarga. Respeita a espera e as pausas dos poderes. Bonus " + (Active() ? "ATIVO" : "INATIVO") + ".";
+            __result += "\n\n<b>ESCUDO DE THOR</b>\nEquipado na mao: +" + BonusText + "% de regeneracao de sobrecarga. Respeita a espera e as pausas dos poderes. Bonus " + (Active() ? "ATIVO" : "INATIVO") + ".";
         }
 
         internal static void Stop()
