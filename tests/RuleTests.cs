@@ -97,13 +97,15 @@ public class RuleTests
     }
 
     /// <summary>
-    /// Writes the skin file to a temporary path and loads it with the plugin's private LoadMesh.
+    /// Writes the skin file to a temporary path, loads it with the plugin's private LoadMesh and
+    /// deletes the file.
     /// </summary>
     static Mesh LoadMesh(Type plugin, byte[] skin)
     {
         var path = Path.GetTempFileName();
         File.WriteAllBytes(path, skin);
-        return (Mesh)plugin.GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]);
+        try { return (Mesh)plugin.GetMethod("LoadMesh", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, [path]); }
+        finally { File.Delete(path); }
     }
 
     [Theory]
